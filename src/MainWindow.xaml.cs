@@ -309,16 +309,22 @@ namespace CustomBootstrapperApplication
 
         private void Bootstrapper_Shutdown(object sender, WUX.ShutdownEventArgs e)
         {
-            process.Content = "ShutDown: " + e.ToString();
-            Close_Button.Visibility = Visibility.Visible;
-            Install_Button.Visibility = Visibility.Hidden;
+            this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                process.Content = "ShutDown: " + e.ToString();
+                Close_Button.Visibility = Visibility.Visible;
+                Install_Button.Visibility = Visibility.Hidden;
+            }));
         }
 
         private void Bootstrapper_Error(object sender, WUX.ErrorEventArgs e)
         {
-            process.Content = "Error: " + e.ErrorMessage;
-            this.Close_Button.Visibility = Visibility.Visible;
-            this.Install_Button.Visibility = Visibility.Hidden;
+            this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
+            {
+                process.Content = "Error: " + e.ErrorMessage;
+                this.Close_Button.Visibility = Visibility.Visible;
+                this.Install_Button.Visibility = Visibility.Hidden;
+            }));
         }
 
         private void OnExecuteComplete(object sender, WUX.ExecuteCompleteEventArgs e)
