@@ -201,8 +201,8 @@ namespace CustomBootstrapperApplication
                 // Plan only starts planning; Apply is triggered later from OnPlanComplete.
                 Bootstrapper.Engine.Plan(WUX.LaunchAction.Install);
                 InstallErrorText.Visibility = Visibility.Hidden;
-                // Registered at click time with the path typed now, without waiting for the
-                // install result.
+                // Registered at click time with the path typed now; OnExecuteComplete removes it
+                // again when the install fails or is cancelled.
                 RegisterURLScheme();
                 InstallUninstallCommon();
             }
@@ -264,6 +264,7 @@ namespace CustomBootstrapperApplication
             {
                 return;
             }
+            key.Dispose();
 
             try
             {
@@ -333,7 +334,20 @@ namespace CustomBootstrapperApplication
             this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() =>
             {
                 this.progressBar.Visibility = Visibility.Hidden;
-                if (this.isInstalling)
+                // Status is an HRESULT, as in OnPlanComplete: a failed or cancelled run offers only
+                // Close, and keeps the message the Error handler has already shown.
+                if (e.Status < 0)
+                {
+                    this.process.Opacity = 1;
+                    if (this.Close_Button.Visibility != Visibility.Visible)
+                    {
+                        this.process.Content = (this.isInstalling ? "Install" : "Uninstall") + " failed: 0x" + e.Status.ToString("X8");
+                    }
+                    this.Close_Button.Visibility = Visibility.Visible;
+                    if (dotAnimation != null) { this.dotAnimation.Visibility = Visibility.Hidden; }
+                    if (this.isInstalling) { UnRegisterURLScheme(SSO_SCHEME); }
+                }
+                else if (this.isInstalling)
                 {
 
                     this.process.Opacity = 1;
