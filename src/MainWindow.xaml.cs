@@ -117,9 +117,7 @@ namespace CustomBootstrapperApplication
                 {
                     // Both parts are quoted so an install path with spaces still resolves, and the
                     // whole link arrives as a single argument in %1.
-                    string value = "\"" + exePath + "\" \"%1\"";
-
-                    commandKey.SetValue("", value);
+                    commandKey.SetValue("", "\"" + exePath + "\" \"%1\"");
                 }
             }
         }
@@ -189,13 +187,12 @@ namespace CustomBootstrapperApplication
             // Read by OnExecuteBegin and OnExecuteComplete to pick the install or uninstall
             // wording.
             isInstalling = true;
-            string installPath = InstallationPath.Text;
 
             if (CanInstall(out string errorMessage))
             {
                 this.Install_Button.Visibility = Visibility.Hidden;
-                this.process.Content = ("Preparing to Install...");
-                Bootstrapper.Engine.StringVariables["InstallationPath"] = installPath;
+                this.process.Content = "Preparing to Install...";
+                Bootstrapper.Engine.StringVariables["InstallationPath"] = InstallationPath.Text;
                 // The checkbox is not three-state, so this is always "True" or "False".
                 Bootstrapper.Engine.StringVariables["DesktopShortcut"] = this.CreateShortCut.IsChecked.ToString();
                 // Plan only starts planning; Apply is triggered later from OnPlanComplete.
@@ -219,7 +216,7 @@ namespace CustomBootstrapperApplication
             {
                 isInstalling = false;
                 this.Uninstall_Button.Visibility = Visibility.Hidden;
-                this.process.Content = ("Preparing to Uninstall...");
+                this.process.Content = "Preparing to Uninstall...";
                 Bootstrapper.Engine.Plan(WUX.LaunchAction.Uninstall);
                 UninstallErrorText.Visibility = Visibility.Hidden;
                 InstallUninstallCommon();
@@ -247,7 +244,7 @@ namespace CustomBootstrapperApplication
             // GetProcessesByName takes the process name without the ".exe" extension.
             if (Process.GetProcessesByName("BranoroLauncher").Length > 0)
             {
-                errorMessage = ("Please close the launcher before uninstalling.");
+                errorMessage = "Please close the launcher before uninstalling.";
                 return false;
             }
 
