@@ -108,7 +108,7 @@ namespace CustomBootstrapperApplication
             // without administrator rights.
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Classes\" + SSO_SCHEME))
             {
-                key.SetValue("", "URL:launcher-vault");
+                key.SetValue("", "URL:" + SSO_SCHEME);
                 // The empty "URL Protocol" value is what makes Windows treat this key as a link
                 // handler.
                 key.SetValue("URL Protocol", "");
